@@ -118,7 +118,7 @@ namespace GroupContentClient
                                     MemoryStream stream = new System.IO.MemoryStream();
                                     try
                                     {
-                                        Image image = Image.FromFile(feature.IconURL);
+                                        Image image = Image.FromFile(Path.GetFullPath(feature.IconURL));
                                         image.Save(stream, ImageFormat.Png);
                                         
                                         sql = sql + "INSERT INTO Features (GroupID," + feature.FieldListString.Replace("|", ",") + ",Icon) VALUES ( " + GroupID + "," + feature.FieldDataString.Replace("|", ",") + ",@ImageData)";
@@ -210,7 +210,7 @@ namespace GroupContentClient
                 {
                     MemoryStream stream = new MemoryStream();
                     if (g.Icon == null)
-                        g.Icon = Image.FromFile(g.IconURL);
+                        g.Icon = Image.FromFile(Path.GetFullPath(g.IconURL));
                     g.Icon.Save(stream, ImageFormat.Png);
 
                     sql = "INSERT INTO Groups (GroupName,GroupIcon,GroupURL,ExtraInfo1,ExtraInfo2) VALUES ('" + Quote(g.Name) + "',@ImageData,'" + Quote(g.URL) + "','" + Quote(g.PasswordHash) + "','-1')";
@@ -221,7 +221,7 @@ namespace GroupContentClient
                 {
                     MemoryStream stream = new MemoryStream();
                     if (g.Icon == null)
-                        g.Icon = Image.FromFile(g.IconURL);
+                        g.Icon = Image.FromFile(Path.GetFullPath(g.IconURL));
 
                     g.Icon.Save(stream, ImageFormat.Png);
                     sql = "UPDATE Groups SET GroupName = '" + Quote(g.Name) + "',GroupIcon = @ImageData,GroupURL = '" + Quote(g.URL) + "',ExtraInfo1 = '" + Quote(g.PasswordHash) + "',ExtraInfo2 = '-1' WHERE GroupID = " + recordID;

@@ -68,12 +68,13 @@ namespace GroupContentClient
         public bool FetchImageContent()
         {
             Images.Clear();
-            // Entries are split on '|'. Paths that do not exist locally are skipped silently, and
-            // the method returns true in every case that does not throw.
-            string[] ImageSet = ImageURL.Split('|');
+            // Entries are split on ';', as DownloadAndCache joins them. Paths that do not exist
+            // locally are skipped silently, and the method returns true in every case that does
+            // not throw.
+            string[] ImageSet = ImageURL.Split(';');
             foreach(string ImageTicket in ImageSet)
                 if (File.Exists(ImageTicket)) 
-                    Images.Add(Image.FromFile(ImageTicket)); 
+                    Images.Add(Image.FromFile(Path.GetFullPath(ImageTicket))); 
             return true;
         }
 
@@ -84,11 +85,11 @@ namespace GroupContentClient
                 if (!Directory.Exists(LocalContentPath)) Directory.CreateDirectory(LocalContentPath);
                 //Copying Group Image content for this product to local content directory
                 int IND = 1;
-                string[] ImageSet = ImageURL.Split('|');
+                string[] ImageSet = ImageURL.Split(';');
                 foreach (string ImageTicket in ImageSet)
                 {
                     // Target files are named ObjectID.1, ObjectID.2 and so on, by position in the
-                    // '|'-separated list. The index advances even when a source is missing.
+                    // ';'-separated list. The index advances even when a source is missing.
                     string targetPath = LocalContentPath + "\\" + ObjectID + "." + IND;
                     if (File.Exists(ImageTicket) && IsInsideDirectory(LocalContentPath, targetPath))
                     {
