@@ -59,7 +59,7 @@ namespace Tests
                 XElement order = LoggedOrders(1).Single();
                 Assert.Equal(new[] { "R1", "C42", "101", "L1", "LC", "R1", "RC", "osIncomplete", "Jane Doe" },
                     order.Elements().Skip(1).Take(9).Select(e => e.Value));
-                Assert.StartsWith("OrderCreated|DateTime|", order.Element("Changes").Value);
+                Assert.StartsWith("OrderCreated|DateTime|", order.Descendants("ChangeItem").Single().Value);
 
                 // A restart: no orders in memory; the monitor thread loads them from the log.
                 ((IList)typeof(OrderLog).GetField("OrderEntries", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
