@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -66,9 +65,8 @@ namespace Tests
 
             new Client("Spectrum", "Demo").SaveGroupsInDB(groups, new List<string> { "Demo", "Gone" });
 
-            DataTable rows = files.Rows("SELECT GroupID, GroupName, GroupURL, ExtraInfo1, ExtraInfo2, hex(substr(GroupIcon, 1, 8)) FROM Groups ORDER BY GroupID");
             Assert.Equal(new[] { "1:Demo:http://groups.invalid/Demo.xml:h1:-1:89504E470D0A1A0A", "3:Fresh:http://groups.invalid/Fresh.xml:h2:-1:89504E470D0A1A0A" },
-                rows.Rows.Cast<DataRow>().Select(r => string.Join(":", r.ItemArray)));
+                files.Lines("SELECT GroupID, GroupName, GroupURL, ExtraInfo1, ExtraInfo2, hex(substr(GroupIcon, 1, 8)) FROM Groups ORDER BY GroupID"));
         }
 
         [Fact]

@@ -69,6 +69,12 @@ namespace Tests
             Assert.True(new DatabaseSp1.dbSqlCe().GetTable(ref ds, "(" + Sql + ")"));
             return ds.Tables[0];
         }
+
+        // The rows of a query, each as its values joined with ':'.
+        public string[] Lines(string Sql)
+        {
+            return Rows(Sql).Rows.Cast<DataRow>().Select(r => string.Join(":", r.ItemArray)).ToArray();
+        }
     }
 
     public class SpectrumUpdateTests
@@ -98,8 +104,7 @@ namespace Tests
 
             Assert.NotEqual("Starting update", RunUpdateWindow());
 
-            Assert.Equal(new[] { "Coat:0", "Tint:1" }, content.Rows("SELECT Name, Icon IS NOT NULL AS HasIcon FROM Features WHERE GroupID = 1 ORDER BY Name")
-                .Rows.Cast<DataRow>().Select(r => r["Name"] + ":" + r["HasIcon"]));
+            Assert.Equal(new[] { "Coat:0", "Tint:1" }, content.Lines("SELECT Name, Icon IS NOT NULL FROM Features WHERE GroupID = 1 ORDER BY Name"));
             Assert.Equal(2, content.Rows("SELECT * FROM GroupImages WHERE GroupID = 1 AND ImageID = -1 AND Caption = 'new frames' AND Image IS NOT NULL").Rows.Count);
             Assert.Equal("7", content.Rows("SELECT ExtraInfo2 FROM Groups").Rows[0][0]);
             string cache = Path.Combine(Application.StartupPath, "GroupContent", id + "i.");
@@ -107,11 +112,6 @@ namespace Tests
             string landingPage = RegistryAccess.GetValue("CurLandigPageFileName");
             Assert.EndsWith("page.htm", landingPage);
             Assert.True(File.Exists(landingPage));
-        }
-
-        static string[] Lines(DataTable Table)
-        {
-            return Table.Rows.Cast<DataRow>().Select(r => string.Join(":", r.ItemArray)).ToArray();
         }
 
         [Fact]
@@ -138,12 +138,12 @@ namespace Tests
             Assert.True(client.myGroup.SelectProduct("Spectrum"));
 
             client.InstallContent(false);
-            Assert.Equal(new[] { "1:Escaped:0", "2:Kept:0" }, Lines(content.Rows("SELECT GroupID, Name, Icon IS NOT NULL FROM Features ORDER BY GroupID")));
+            Assert.Equal(new[] { "1:Escaped:0", "2:Kept:0" }, content.Lines("SELECT GroupID, Name, Icon IS NOT NULL FROM Features ORDER BY GroupID"));
             Assert.False(File.Exists(Path.Combine(Application.StartupPath, id + ".1")));
-            Assert.Equal(new[] { "1:1:Frame frames", "2::Kept" }, Lines(content.Rows("SELECT GroupID, ImageID, Caption FROM GroupImages ORDER BY GroupID")));
+            Assert.Equal(new[] { "1:1:Frame frames", "2::Kept" }, content.Lines("SELECT GroupID, ImageID, Caption FROM GroupImages ORDER BY GroupID"));
 
             client.InstallContent(true);
-            Assert.Equal(new[] { "1" }, Lines(content.Rows("SELECT DISTINCT GroupID FROM Features UNION SELECT DISTINCT GroupID FROM GroupImages")));
+            Assert.Equal(new[] { "1" }, content.Lines("SELECT DISTINCT GroupID FROM Features UNION SELECT DISTINCT GroupID FROM GroupImages"));
         }
     }
 }
