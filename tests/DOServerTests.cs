@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
@@ -43,10 +44,17 @@ namespace Tests
             throw new TimeoutException("The log did not get " + changes + " changes.");
         }
 
+        // No orders in memory, as after a restart.
+        static void ClearOrders()
+        {
+            ((IList)typeof(OrderLog).GetField("OrderEntries", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        }
+
         [Fact]
         public void TracksTypedPatientsAndLogsTheirChanges()
         {
             string db = NewOrderDatabase();
+            ClearOrders();
             File.Delete(LogFile);
             List<string> messages = new List<string>();
             OrderLog.TextDelegate collect = messages.Add;
@@ -62,15 +70,88 @@ namespace Tests
                 Assert.StartsWith("OrderCreated|DateTime|", order.Descendants("ChangeItem").Single().Value);
 
                 // A restart: no orders in memory; the monitor thread loads them from the log.
-                ((IList)typeof(OrderLog).GetField("OrderEntries", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+                ClearOrders();
                 TestFiles.Sqlite(db, "UPDATE ord_cntl SET status = '2'; UPDATE ord_lens SET lkihonabr = 'L9';");
                 OrderLog.OrderCheckDelayMin = 0;
                 OrderLog.StartOrderStatusMonitorThread();
                 order = LoggedOrders(3).Single();
+                Assert.Equal("L9", order.Element("LeftLensCode").Value);
+                // The status returns to its first value: that is a change too.
+                TestFiles.Sqlite(db, "UPDATE ord_cntl SET status = '1';");
+                order = LoggedOrders(4).Single();
                 OrderLog.RunThreads = false;
                 Assert.Contains("Tracking Logged Order: PatientName=Jane Doe, PageNumber=101", messages);
-                Assert.Equal(new[] { "LeftLensCodeChanged|NewValue|L9", "StatusChanged|NewValue|osNotSent" },
+                Assert.Equal(new[] { "LeftLensCodeChanged|NewValue|L9", "StatusChanged|NewValue|osNotSent", "StatusChanged|NewValue|osIncomplete" },
                     order.Descendants("ChangeItem").Skip(1).Select(e => e.Value));
+                Assert.Equal("osIncomplete", order.Element("Status").Value);
+            }
+            finally
+            {
+                OrderLog.RunThreads = false;
+                OrderLog.StatusUpdated -= collect;
+            }
+        }
+
+        static void WaitFor(ConcurrentQueue<string> Messages, string Start)
+        {
+            for (int tries = 0; tries < 200 && !Messages.Any(m => m.StartsWith(Start)); tries++)
+                Thread.Sleep(100);
+            Assert.Contains(Messages, m => m.StartsWith(Start));
+        }
+
+        [Fact]
+        public void ErrorsAreReportedAndTrackingGoesOn()
+        {
+            NewOrderDatabase();
+            ClearOrders();
+            ConcurrentQueue<string> messages = new ConcurrentQueue<string>();
+            OrderLog.TextDelegate collect = messages.Enqueue;
+            OrderLog.StatusUpdated += collect;
+            try
+            {
+                // A log that is not whole: the monitor thread says so and goes on.
+                Directory.CreateDirectory(Path.GetDirectoryName(LogFile));
+                File.WriteAllText(LogFile, "<OrderEntries><Orders>");
+                OrderLog.OrderCheckDelayMin = 0;
+                OrderLog.StartOrderStatusMonitorThread();
+                WaitFor(messages, "Order log not loaded: ");
+                OrderLog.LogNewOrder("Jane Doe");
+                Assert.Single(LoggedOrders(1));
+
+                // Without the order database, a new order and the check each report their error.
+                Environment.SetEnvironmentVariable("DOSERVER_DB_FOLDER", TestFiles.NewFolder());
+                OrderLog.LogNewOrder("Jane Doe");
+                Assert.Contains(messages, m => m.StartsWith("Order not tracked: Patient=Jane Doe, "));
+                WaitFor(messages, "Tracker: Check failed: ");
+            }
+            finally
+            {
+                OrderLog.RunThreads = false;
+                OrderLog.StatusUpdated -= collect;
+            }
+        }
+
+        [Fact]
+        public void NewOrdersWhileTheMonitorChecksAreAllTracked()
+        {
+            string db = NewOrderDatabase();
+            TestFiles.Sqlite(db, string.Concat(Enumerable.Range(1, 60).Select(i =>
+                "INSERT INTO ord_cntl VALUES (" + i + ", 'R', 'C', '1', 'P" + i + "'); INSERT INTO ord_lens VALUES (" + i + ", 1, 'L', 'R', 'LC', 'RC');")));
+            ClearOrders();
+            File.Delete(LogFile);
+            ConcurrentQueue<string> messages = new ConcurrentQueue<string>();
+            OrderLog.TextDelegate collect = messages.Enqueue;
+            OrderLog.StatusUpdated += collect;
+            try
+            {
+                OrderLog.OrderCheckDelayMin = 0;
+                OrderLog.StartOrderStatusMonitorThread();
+                while (!OrderLog.RunThreads)
+                    Thread.Sleep(10);
+                for (int i = 1; i <= 60; i++)
+                    OrderLog.LogNewOrder("P" + i);
+                Assert.Equal(60, LoggedOrders(60).Length);
+                Assert.DoesNotContain(messages, m => m.StartsWith("Tracker: Check failed") || m.StartsWith("Order not tracked"));
             }
             finally
             {

@@ -27,7 +27,8 @@ namespace Tests
 
         public static void Sqlite(string DatabasePath, string Sql)
         {
-            ProcessStartInfo start = new ProcessStartInfo("sqlite3", "\"" + DatabasePath + "\"");
+            // A program that reads the file meanwhile is waited for, up to 10 seconds.
+            ProcessStartInfo start = new ProcessStartInfo("sqlite3", "-cmd \".timeout 10000\" \"" + DatabasePath + "\"");
             start.UseShellExecute = false;
             start.RedirectStandardInput = true;
             start.RedirectStandardError = true;

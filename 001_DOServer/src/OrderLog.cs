@@ -28,7 +28,7 @@ namespace DOServer
 		#endregion
 
 		#region Data Objects
-		private struct OrderEntry
+		private class OrderEntry
 		{
 			public string ID;
 			public string Reference;
@@ -60,8 +60,7 @@ namespace DOServer
 					return;
 
 				Changes.Add(ChangeInfo);
-				// The handler receives a copy of this struct as Source, taken after the change has
-				// been appended.
+				// The handler receives this entry as Source, after the change has been appended.
 				if(ChangeAdded != null)
 					ChangeAdded(this, ChangeInfo);
 			}
@@ -100,6 +99,17 @@ namespace DOServer
 					this.AddChange("StatusChanged|NewValue|" + compareOrder.Status);
 				if(this.PatientName != compareOrder.PatientName)
 					this.AddChange("PatientNameChanged|NewValue|" + compareOrder.PatientName);
+
+				// The values compared are kept, so the next check compares against them.
+				this.Reference = compareOrder.Reference;
+				this.HoyaLogPageNumber = compareOrder.HoyaLogPageNumber.ToString();
+				this.CustomerCode = compareOrder.CustomerCode;
+				this.LeftLensCode = compareOrder.LeftLens.get_lensCode(ref which);
+				this.RightLensCode = compareOrder.RightLens.get_lensCode(ref which);
+				this.LeftLensCoating = compareOrder.LeftLens.get_CoatCode(ref which);
+				this.RightLensCoating = compareOrder.RightLens.get_CoatCode(ref which);
+				this.Status = compareOrder.Status.ToString();
+				this.PatientName = compareOrder.PatientName;
 			}
 
 			public void CompareAndUpdate(OrderEntry compareOrder)
@@ -130,6 +140,16 @@ namespace DOServer
 				if(this.PatientName != compareOrder.PatientName)
 					this.AddChange("PatientNameChanged|NewValue|" + compareOrder.PatientName);
 
+				// The values compared are kept, so the next check compares against them.
+				this.Reference = compareOrder.Reference;
+				this.HoyaLogPageNumber = compareOrder.HoyaLogPageNumber;
+				this.CustomerCode = compareOrder.CustomerCode;
+				this.LeftLensCode = compareOrder.LeftLensCode;
+				this.RightLensCode = compareOrder.RightLensCode;
+				this.LeftLensCoating = compareOrder.LeftLensCoating;
+				this.RightLensCoating = compareOrder.RightLensCoating;
+				this.Status = compareOrder.Status;
+				this.PatientName = compareOrder.PatientName;
 			}
 		}
 
@@ -149,18 +169,23 @@ namespace DOServer
 		// Create a new Order to Track
 		public static void LogNewOrder(string PatientName)
 		{
-			// If the API lookup throws, the order is looked up in the database instead. An API
-			// search that simply finds nothing does not fall back.
-			if(UseApiFirst)
+			// The monitor thread checks the tracked orders under the same lock, so the list and
+			// the database connection are used by one thread at a time.
+			lock(OrderEntries)
 			{
-				try{LogOrderViaAPI(PatientName);}
-				catch
+				// If the API lookup throws, the order is looked up in the database instead. An API
+				// search that simply finds nothing does not fall back.
+				if(UseApiFirst)
 				{
-					LogOrderViaDatabase(PatientName);
+					try{LogOrderViaAPI(PatientName);}
+					catch
+					{
+						LogOrderViaDatabase(PatientName);
+					}
 				}
+				else
+					LogOrderViaDatabase(PatientName);
 			}
-			else
-				LogOrderViaDatabase(PatientName);
 		}
 
 		private static void LogOrderViaAPI(string PatientName)
@@ -182,6 +207,7 @@ namespace DOServer
 				// logs cannot collide.
 				newEntry.ID = Environment.MachineName + "|" + Guid.NewGuid();
 				newEntry.PatientName = PatientName;
+				newEntry.Reference = foundOrder.Reference;
 				newEntry.HoyaLogPageNumber = foundOrder.HoyaLogPageNumber.ToString();
 				newEntry.CustomerCode = foundOrder.CustomerCode;
 				newEntry.LeftLensCode = foundOrder.LeftLens.get_lensCode(ref which);
@@ -225,7 +251,7 @@ namespace DOServer
 						foundOrder = LoadOrderFromDatarow(dr);
 				}
 
-				// A default struct has a null PatientName, so null here means no row matched.
+				// A new entry has a null PatientName, so null here means no row matched.
 				// LoadOrderFromDatarow always sets it from the row.
 				if(foundOrder.PatientName != null)
 				{
@@ -241,10 +267,15 @@ namespace DOServer
 				}
 
 			}
-			catch{}
-			// The flag is cleared and the connection closed even after a swallowed exception.
+			catch(Exception Ex)
+			{
+				if(StatusUpdated != null)
+					StatusUpdated("Order not tracked: Patient=" + PatientName + ", " + Ex.Message);
+			}
+			// The flag is cleared and the connection closed even after a reported exception.
 			DBInuse = false;
-			myAccessTransDB.CloseConn();
+			if(myAccessTransDB != null)
+				myAccessTransDB.CloseConn();
 
 		}
 
@@ -257,7 +288,16 @@ namespace DOServer
 				// No resolver, so external DTDs or entities in the log file are not fetched.
 				reader.XmlResolver = null;
 				XmlDocument LogFile = new XmlDocument();
-				LogFile.Load(reader);
+				// The whole file is read here, so the reader is closed at once, even when the file
+				// is not whole.
+				try
+				{
+					LogFile.Load(reader);
+				}
+				finally
+				{
+					reader.Close();
+				}
                 foreach (XmlNode node1 in LogFile.ChildNodes)
 				{
                     if (node1.Name == "OrderEntries")
@@ -351,7 +391,6 @@ namespace DOServer
 						}
 					}
 				}
-				reader.Close();
 			}
 		}
 
@@ -377,66 +416,73 @@ namespace DOServer
 			// The whole file is rewritten from OrderEntries on every save. Entries not in memory
 			// are lost from this month's log.
 			XmlTextWriter logWriter = new XmlTextWriter(LogPath + LogName, null);
-			logWriter.Formatting = Formatting.Indented;
-			logWriter.WriteStartDocument();
-			logWriter.WriteStartElement("OrderEntries");
-            logWriter.WriteStartElement("MachineName");
-            logWriter.WriteString(Environment.MachineName);
-            logWriter.WriteEndElement();
-            logWriter.WriteStartElement("Month");
-            logWriter.WriteString(System.DateTime.Now.ToString("MMMMMM yyyy"));
-            logWriter.WriteEndElement();
-            logWriter.WriteStartElement("Orders");
-			foreach (OrderEntry Entry in OrderEntries)
+			// The writer is closed even when writing fails, so the next save can open the file.
+			try
 			{
-				logWriter.WriteStartElement("OrderEntry");
-				logWriter.WriteStartElement("ID");
-				logWriter.WriteString(Entry.ID);
-				logWriter.WriteEndElement();
-				logWriter.WriteStartElement("Reference");
-				logWriter.WriteString(Entry.Reference);
-				logWriter.WriteEndElement();
-				logWriter.WriteStartElement("CustomerCode");
-				logWriter.WriteString(Entry.CustomerCode);
-				logWriter.WriteEndElement();
-				logWriter.WriteStartElement("HoyaLogPageNumber");
-				logWriter.WriteString(Entry.HoyaLogPageNumber);
-				logWriter.WriteEndElement();
-				logWriter.WriteStartElement("LeftLensCode");
-				logWriter.WriteString(Entry.LeftLensCode);
-				logWriter.WriteEndElement();
-				logWriter.WriteStartElement("LeftLensCoating");
-				logWriter.WriteString(Entry.LeftLensCoating);
-				logWriter.WriteEndElement();
-				logWriter.WriteStartElement("RightLensCode");
-				logWriter.WriteString(Entry.RightLensCode);
-				logWriter.WriteEndElement();
-				logWriter.WriteStartElement("RightLensCoating");
-				logWriter.WriteString(Entry.RightLensCoating);
-				logWriter.WriteEndElement();
-				logWriter.WriteStartElement("Status");
-				logWriter.WriteString(Entry.Status);
-				logWriter.WriteEndElement();
-				logWriter.WriteStartElement("PatientName");
-				logWriter.WriteString(Entry.PatientName);
-				logWriter.WriteEndElement();
-				logWriter.WriteStartElement("Changes");
-				// Every entry reaching here was given at least the OrderCreated change, or loaded
-				// through AddChange, so Changes is expected to be non-null.
-				foreach(string Change in Entry.Changes)
+				logWriter.Formatting = Formatting.Indented;
+				logWriter.WriteStartDocument();
+				logWriter.WriteStartElement("OrderEntries");
+	            logWriter.WriteStartElement("MachineName");
+	            logWriter.WriteString(Environment.MachineName);
+	            logWriter.WriteEndElement();
+	            logWriter.WriteStartElement("Month");
+	            logWriter.WriteString(System.DateTime.Now.ToString("MMMMMM yyyy"));
+	            logWriter.WriteEndElement();
+	            logWriter.WriteStartElement("Orders");
+				foreach (OrderEntry Entry in OrderEntries)
 				{
-					logWriter.WriteStartElement("ChangeItem");
-					logWriter.WriteString(Change);
+					logWriter.WriteStartElement("OrderEntry");
+					logWriter.WriteStartElement("ID");
+					logWriter.WriteString(Entry.ID);
+					logWriter.WriteEndElement();
+					logWriter.WriteStartElement("Reference");
+					logWriter.WriteString(Entry.Reference);
+					logWriter.WriteEndElement();
+					logWriter.WriteStartElement("CustomerCode");
+					logWriter.WriteString(Entry.CustomerCode);
+					logWriter.WriteEndElement();
+					logWriter.WriteStartElement("HoyaLogPageNumber");
+					logWriter.WriteString(Entry.HoyaLogPageNumber);
+					logWriter.WriteEndElement();
+					logWriter.WriteStartElement("LeftLensCode");
+					logWriter.WriteString(Entry.LeftLensCode);
+					logWriter.WriteEndElement();
+					logWriter.WriteStartElement("LeftLensCoating");
+					logWriter.WriteString(Entry.LeftLensCoating);
+					logWriter.WriteEndElement();
+					logWriter.WriteStartElement("RightLensCode");
+					logWriter.WriteString(Entry.RightLensCode);
+					logWriter.WriteEndElement();
+					logWriter.WriteStartElement("RightLensCoating");
+					logWriter.WriteString(Entry.RightLensCoating);
+					logWriter.WriteEndElement();
+					logWriter.WriteStartElement("Status");
+					logWriter.WriteString(Entry.Status);
+					logWriter.WriteEndElement();
+					logWriter.WriteStartElement("PatientName");
+					logWriter.WriteString(Entry.PatientName);
+					logWriter.WriteEndElement();
+					logWriter.WriteStartElement("Changes");
+					// Every entry reaching here was given at least the OrderCreated change, or loaded
+					// through AddChange, so Changes is expected to be non-null.
+					foreach(string Change in Entry.Changes)
+					{
+						logWriter.WriteStartElement("ChangeItem");
+						logWriter.WriteString(Change);
+						logWriter.WriteEndElement();
+					}
+					logWriter.WriteEndElement();
 					logWriter.WriteEndElement();
 				}
 				logWriter.WriteEndElement();
 				logWriter.WriteEndElement();
+				logWriter.WriteEndDocument();
+				logWriter.Flush();
 			}
-			logWriter.WriteEndElement();
-			logWriter.WriteEndElement();
-			logWriter.WriteEndDocument();
-			logWriter.Flush();
-			logWriter.Close();
+			finally
+			{
+				logWriter.Close();
+			}
 
 		}
 
@@ -454,7 +500,13 @@ namespace DOServer
 		// Loads the log, then periodically checks tracked orders for changes
 		private static void MonitorOrderStatus()
 		{
-			LoadOrderLogFile();
+			// A log that can't be read is reported, and the orders are tracked from an empty list.
+			try{LoadOrderLogFile();}
+			catch(Exception Ex)
+			{
+				if(StatusUpdated != null)
+					StatusUpdated("Order log not loaded: " + Ex.Message);
+			}
 
 			// Set only after the log has loaded. Setting it false stops the loop after the current
 			// sleep and check.
@@ -466,35 +518,39 @@ namespace DOServer
 					// The sleep comes first, so the first check happens a full interval after
 					// start.
 					System.Threading.Thread.Sleep(TimeSpan.FromMinutes(OrderCheckDelayMin));
-					// If using new API to monitor status changes for orders
-					EntryChanged = false;
-					if(StatusUpdated != null) StatusUpdated("Tracker: Checking for changes.");
-					if(UseApiFirst)
+					// New orders wait while a pass checks and saves the tracked orders.
+					lock(OrderEntries)
 					{
-						try
+						// If using new API to monitor status changes for orders
+						EntryChanged = false;
+						if(StatusUpdated != null) StatusUpdated("Tracker: Checking for changes.");
+						if(UseApiFirst)
 						{
-							if(DisplayDebug)
-								if(StatusUpdated != null)
-									StatusUpdated("Tracker: Using Api.");
-							CheckOrdersViaAPI();
+							try
+							{
+								if(DisplayDebug)
+									if(StatusUpdated != null)
+										StatusUpdated("Tracker: Using Api.");
+								CheckOrdersViaAPI();
+							}
+							catch
+							{
+								if(DisplayDebug)
+									if(StatusUpdated != null)
+										StatusUpdated("Tracker: Using DB.");
+								CheckOrdersViaDatabase();
+							}
 						}
-						catch
+						else
 						{
 							if(DisplayDebug)
 								if(StatusUpdated != null)
-									StatusUpdated("Tracker: Using DB.");
+									StatusUpdated("Tracker: using DB.");
 							CheckOrdersViaDatabase();
 						}
+						if(EntryChanged)
+							SaveOrderLog();
 					}
-					else
-					{
-						if(DisplayDebug)
-							if(StatusUpdated != null)
-								StatusUpdated("Tracker: using DB.");
-						CheckOrdersViaDatabase();
-					}
-					if(EntryChanged)
-						SaveOrderLog();
 				}
 				catch(Exception Ex)
 				{
@@ -571,9 +627,14 @@ namespace DOServer
 					}
 				}
 			}
-			catch{}
+			catch(Exception Ex)
+			{
+				if(StatusUpdated != null)
+					StatusUpdated("Tracker: Check failed: " + Ex.Message);
+			}
 			DBInuse = false;
-			myAccessTransDB.CloseConn();
+			if(myAccessTransDB != null)
+				myAccessTransDB.CloseConn();
 		} // CheckOrdersViaDatabase()
 
 
