@@ -293,54 +293,62 @@ namespace DOServer  {
 			PerformingAction = true;
 			
 			// Unlike the other methods, this one always closes the connection at the end, even if
-			// a caller had opened it, and resets PerformingAction only on success.
-			OpenConn();
-			
-			DataSet dsTemp = new DataSet();
-			sqlCmd.CommandText = "select TABLE_NAME from information_schema.tables";
-					
-			dsTemp.Clear();
-			dsTemp.Tables.Clear();
-			sqlDA.Fill(dsTemp, "TABLES");
-			
-			string[] retArr = new string[dsTemp.Tables["TABLES"].Rows.Count];
-			
-			for(int i=0; i < retArr.Length; i++)
-			{
-				retArr[i] = dsTemp.Tables["TABLES"].Rows[i]["TABLE_NAME"].ToString();
+			// a caller had opened it. A failed query reaches the caller after the connection is
+			// closed and PerformingAction reset.
+			try {
+				OpenConn();
+				
+				DataSet dsTemp = new DataSet();
+				sqlCmd.CommandText = "select TABLE_NAME from information_schema.tables";
+						
+				dsTemp.Clear();
+				dsTemp.Tables.Clear();
+				sqlDA.Fill(dsTemp, "TABLES");
+				
+				string[] retArr = new string[dsTemp.Tables["TABLES"].Rows.Count];
+				
+				for(int i=0; i < retArr.Length; i++)
+				{
+					retArr[i] = dsTemp.Tables["TABLES"].Rows[i]["TABLE_NAME"].ToString();
+				}
+				
+				return retArr;
+			} finally {
+				CloseConn();
+				
+				PerformingAction = false;
 			}
-			
-			CloseConn();
-			
-			PerformingAction = false;
-			return retArr;
 		}
 		
 		public string[] GetColumnList(string TableName)
 		{
 			// This method does not wait on or set PerformingAction, and it closes the connection
-			// on exit regardless of who opened it.
-			OpenConn();
-			
-			DataSet dsTemp = new DataSet();
-			sqlCmd.CommandText = "select COLUMN_NAME from information_schema.COLUMNS WHERE TABLE_NAME = ?";
-			// The ? is bound positionally to this value; null is sent as an empty string.
-			sqlCmd.Parameters.AddWithValue("@TableName", TableName ?? "");
-					
-			dsTemp.Clear();
-			dsTemp.Tables.Clear();
-			sqlDA.Fill(dsTemp, "Columns");
-			sqlCmd.Parameters.Clear();
-			
-			string[] retArr = new string[dsTemp.Tables["Columns"].Rows.Count];
-			
-			for(int i=0; i < retArr.Length; i++)
-			{
-				retArr[i] = dsTemp.Tables["Columns"].Rows[i]["COLUMN_NAME"].ToString();
+			// on exit regardless of who opened it, also when the query fails.
+			try {
+				OpenConn();
+				
+				DataSet dsTemp = new DataSet();
+				sqlCmd.CommandText = "select COLUMN_NAME from information_schema.COLUMNS WHERE TABLE_NAME = ?";
+				// The ? is bound positionally to this value; null is sent as an empty string.
+				sqlCmd.Parameters.AddWithValue("@TableName", TableName ?? "");
+						
+				dsTemp.Clear();
+				dsTemp.Tables.Clear();
+				sqlDA.Fill(dsTemp, "Columns");
+				
+				string[] retArr = new string[dsTemp.Tables["Columns"].Rows.Count];
+				
+				for(int i=0; i < retArr.Length; i++)
+				{
+					retArr[i] = dsTemp.Tables["Columns"].Rows[i]["COLUMN_NAME"].ToString();
+				}
+				
+				return retArr;
+			} finally {
+				// The parameter is taken off the shared sqlCmd, so the next query does not send it.
+				sqlCmd.Parameters.Clear();
+				CloseConn();
 			}
-			
-			CloseConn();
-			return retArr;
 		}
 	}	
 }
