@@ -33,7 +33,7 @@ namespace Tests
         {
             GroupContentFiles files = new GroupContentFiles("Demo");
             string icon = Path.Combine(files.Folder, "icon.png");
-            string list = ListFile(files, Item("Demo", icon, true, "h1", "3"), Item("Second", icon, false, "", "1"));
+            string list = ListFile(files, Item("Demo", icon, true, "h1", "3"), Item("Second", icon, false, "", ""));
 
             GroupList groups = new GroupList();
             groups.LoadListFromFile(list);
@@ -42,7 +42,7 @@ namespace Tests
             Assert.Equal(new[] { "3", "" }, groups.Items.Select(g => g.Version));
 
             groups.LoadListFromURL(new Uri(list).AbsoluteUri);
-            Assert.Equal(new[] { "3", "1" }, groups.Items.Select(g => g.Version));
+            Assert.Equal(new[] { "3", "" }, groups.Items.Select(g => g.Version));
             Assert.Equal(groups.LocalCacheDir + "\\Second.icon.1", groups.Items[1].IconURL);
             Assert.Equal(File.ReadAllBytes(icon), File.ReadAllBytes(groups.Items[1].IconURL));
 

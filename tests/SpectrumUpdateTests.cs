@@ -131,7 +131,9 @@ namespace Tests
             TestFiles.Sqlite(content.Database, "INSERT INTO Groups (GroupName) VALUES ('Other');" +
                 "INSERT INTO Features (GroupID, Name) VALUES (2, 'Kept'); INSERT INTO GroupImages (GroupID, Caption) VALUES (2, 'Kept');");
             string id = content.Id;
-            content.Write("Demo", "8", GroupContentFiles.Feature("../../" + id, "Escaped", content.Url("icon.png")),
+            // A feature whose icon is not an image: its cached icon is deleted, and this group's install begins
+            // again without that feature.
+            content.Write("Demo", "8", GroupContentFiles.Feature("../../" + id, "Escaped", content.Url("icon.png")) + GroupContentFiles.Feature(id + "p", "Paged", content.Url("page.htm")),
                 GroupContentFiles.ImageEntry(id + "k", "Frame", content.Url("a.jpg")) + GroupContentFiles.ImageEntry(id + "u", "Unknown", content.Url("b.jpg")));
             Client client = new Client("Spectrum");
             client.myGroup.LoadContent();
@@ -140,6 +142,7 @@ namespace Tests
             client.InstallContent(false);
             Assert.Equal(new[] { "1:Escaped:0", "2:Kept:0" }, content.Lines("SELECT GroupID, Name, Icon IS NOT NULL FROM Features ORDER BY GroupID"));
             Assert.False(File.Exists(Path.Combine(Application.StartupPath, id + ".1")));
+            Assert.False(File.Exists(client.myGroup.LocalCacheDir + "\\" + id + "p.1"));
             Assert.Equal(new[] { "1:1:Frame frames", "2::Kept" }, content.Lines("SELECT GroupID, ImageID, Caption FROM GroupImages ORDER BY GroupID"));
 
             client.InstallContent(true);

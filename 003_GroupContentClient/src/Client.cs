@@ -118,18 +118,18 @@ namespace GroupContentClient
                                     MemoryStream stream = new System.IO.MemoryStream();
                                     try
                                     {
-                                        Image image = Image.FromFile(Path.GetFullPath(feature.IconURL));
-                                        image.Save(stream, ImageFormat.Png);
+                                        using (Image image = Image.FromFile(Path.GetFullPath(feature.IconURL)))
+                                            image.Save(stream, ImageFormat.Png);
                                         
                                         sql = sql + "INSERT INTO Features (GroupID," + feature.FieldListString.Replace("|", ",") + ",Icon) VALUES ( " + GroupID + "," + feature.FieldDataString.Replace("|", ",") + ",@ImageData)";
-                                        mySqlConn.DoNonQuery(sql, stream.GetBuffer());
+                                        mySqlConn.DoNonQuery(sql, stream.ToArray());
                                     }
                                     catch 
                                     {
                                         if (System.IO.File.Exists(feature.IconURL))
                                         {
                                             System.IO.File.Delete(feature.IconURL);
-                                            InstallContent(true);
+                                            InstallContent(ClearAll);
                                             return;
                                         }
                                     }
@@ -173,7 +173,7 @@ namespace GroupContentClient
                                             {
                                                 image.Save(stream, ImageFormat.Jpeg);
                                                 sql = sql + "INSERT INTO GroupImages (GroupID, ImageID, Image, imageDesc," + groupimage.FieldListString.Replace("|", ",") + ") VALUES ( " + GroupID + "," + imageid + ",@ImageData,'" + Quote(groupimage.ImageDesc) + "'," + groupimage.FieldDataString.Replace("|", ",") + ")";
-                                                mySqlConn.DoNonQuery(sql, stream.GetBuffer());
+                                                mySqlConn.DoNonQuery(sql, stream.ToArray());
                                             }
 
                                             ImageCount++;
@@ -214,7 +214,7 @@ namespace GroupContentClient
                     g.Icon.Save(stream, ImageFormat.Png);
 
                     sql = "INSERT INTO Groups (GroupName,GroupIcon,GroupURL,ExtraInfo1,ExtraInfo2) VALUES ('" + Quote(g.Name) + "',@ImageData,'" + Quote(g.URL) + "','" + Quote(g.PasswordHash) + "','-1')";
-                    mySqlConn.DoNonQuery(sql, stream.GetBuffer());
+                    mySqlConn.DoNonQuery(sql, stream.ToArray());
                 }
                 else //UPDATE
 
@@ -225,7 +225,7 @@ namespace GroupContentClient
 
                     g.Icon.Save(stream, ImageFormat.Png);
                     sql = "UPDATE Groups SET GroupName = '" + Quote(g.Name) + "',GroupIcon = @ImageData,GroupURL = '" + Quote(g.URL) + "',ExtraInfo1 = '" + Quote(g.PasswordHash) + "',ExtraInfo2 = '-1' WHERE GroupID = " + recordID;
-                    mySqlConn.DoNonQuery(sql, stream.GetBuffer());
+                    mySqlConn.DoNonQuery(sql, stream.ToArray());
                 }
 
             }

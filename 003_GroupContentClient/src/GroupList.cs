@@ -67,6 +67,8 @@ namespace GroupContentClient
         //clear Images and refetch all content.
         public bool FetchImageContent()
         {
+            // The images of an earlier fetch are let go, so their files are not held open.
+            foreach (Image OldImage in Images) OldImage.Dispose();
             Images.Clear();
             // Entries are split on ';', as DownloadAndCache joins them. Paths that do not exist
             // locally are skipped silently, and the method returns true in every case that does
@@ -94,9 +96,9 @@ namespace GroupContentClient
                     if (File.Exists(ImageTicket) && IsInsideDirectory(LocalContentPath, targetPath))
                     {
                         FileInfo fInfo = new FileInfo(ImageTicket);
-                        // File.Copy throws if the target already exists. The outer catch then ends
-                        // the loop, and the remaining images are not copied.
-                        File.Copy(ImageTicket, targetPath);
+                        // A target that already exists is replaced. A failed copy ends the loop in the
+                        // outer catch, and the remaining images are not copied.
+                        File.Copy(ImageTicket, targetPath, true);
                     }
                     IND++;
                 }
@@ -323,7 +325,15 @@ namespace GroupContentClient
                 // it.
                 reader.DtdProcessing = DtdProcessing.Ignore;
                 XmlDocument xDoc = new XmlDocument();
-                xDoc.Load(reader);
+                // The reader is closed once the file is read, also when reading fails.
+                try
+                {
+                    xDoc.Load(reader);
+                }
+                finally
+                {
+                    reader.Close();
+                }
                 UpdateStatus("Starting Content Caching...");
 
                 // Only top-level GroupContent elements are read. Unknown child elements are
@@ -475,7 +485,6 @@ namespace GroupContentClient
                     }
 
                 }
-                reader.Close();
                 UpdateStatus("Completed");
             }
             catch (Exception e) { MessageBox.Show(e.ToString()); }
@@ -515,6 +524,8 @@ namespace GroupContentClient
                             UpdateStatus("Downloading: " + shortFName);
                             CurFile = shortFName;
                             wClient.DownloadFileAsync(new Uri(File.Replace("'", "")), fullFName);
+                            // Taken off first, so the handler is attached once however many files come.
+                            wClient.DownloadFileCompleted -= new AsyncCompletedEventHandler(wClient_DownloadFileCompleted);
                             wClient.DownloadFileCompleted += new AsyncCompletedEventHandler(wClient_DownloadFileCompleted);
                             while (wClient.IsBusy) Thread.Sleep(10);
                             // Any name containing ".htm" matches this test, including ".html". The
@@ -651,7 +662,15 @@ namespace GroupContentClient
             XmlTextReader reader = new XmlTextReader(Path);
             reader.DtdProcessing = DtdProcessing.Ignore;
             XmlDocument xDoc = new XmlDocument();
-            xDoc.Load(reader);
+            // The reader is closed once the file is read, also when reading fails.
+            try
+            {
+                xDoc.Load(reader);
+            }
+            finally
+            {
+                reader.Close();
+            }
             foreach (XmlNode nd in xDoc.ChildNodes)
             {
                 if (nd.Name == "GroupList")
@@ -670,18 +689,14 @@ namespace GroupContentClient
                         itm.Enabled = bool.Parse(inds.ChildNodes[2].FirstChild.Value);
                         itm.IconURL = inds.ChildNodes[3].FirstChild.Value;
                         if (inds.ChildNodes[4].FirstChild != null)
-                        {
-                            // The Version is read only when a non-empty PasswordHash is present.
-                            if (inds.ChildNodes[4].FirstChild.Value != "")
-                                if (inds.ChildNodes[5].ChildNodes.Count > 0)
-                                    itm.Version = inds.ChildNodes[5].FirstChild.Value;
                             itm.PasswordHash = inds.ChildNodes[4].FirstChild.Value;
-                        }
+                        // An empty Version element leaves the Version empty.
+                        if (inds.ChildNodes[5].ChildNodes.Count > 0)
+                            itm.Version = inds.ChildNodes[5].FirstChild.Value;
                         Items.Add(itm);
                     }
                 }
             }
-            reader.Close();
         }
 
         //LOAD LIST
@@ -695,7 +710,15 @@ namespace GroupContentClient
             XmlTextReader reader = new XmlTextReader(URL);
             reader.DtdProcessing = DtdProcessing.Ignore;
             XmlDocument xDoc = new XmlDocument();
-            xDoc.Load(reader);
+            // The reader is closed once the list is read, also when reading fails.
+            try
+            {
+                xDoc.Load(reader);
+            }
+            finally
+            {
+                reader.Close();
+            }
             foreach (XmlNode nd in xDoc.ChildNodes)
             {
                 if (nd.Name == "GroupList")
@@ -711,13 +734,13 @@ namespace GroupContentClient
                         itm.IconURL = DownloadAndCache(inds.ChildNodes[3].FirstChild.Value, itm.Name + ".icon", true); // Icon is for this list.  This needs to force fresh file
                         if (inds.ChildNodes[4].FirstChild != null)
                             itm.PasswordHash = inds.ChildNodes[4].FirstChild.Value;
-                        // Unlike LoadListFromFile, this requires the Version element to have text.
-                        itm.Version = inds.ChildNodes[5].FirstChild.Value;
+                        // As in LoadListFromFile, an empty Version element leaves the Version empty.
+                        if (inds.ChildNodes[5].FirstChild != null)
+                            itm.Version = inds.ChildNodes[5].FirstChild.Value;
                         Items.Add(itm);
                     }
                 }
             }
-            reader.Close();
         }
 
         private void UpdateStatus(string msg)
