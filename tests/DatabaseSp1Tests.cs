@@ -1,5 +1,8 @@
+using System;
 using System.Data;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -66,7 +69,28 @@ namespace Tests
             Assert.Equal("Done", db.DoNonQuery("DELETE FROM Groups"));
 
             DataReaderBase.dbConn.DBPath = System.IO.Path.Combine(TestFiles.NewFolder(), "Absent.dat");
-            Assert.False(new QuietDb().OpenConn());
+            QuietDb absent = new QuietDb();
+            Assert.False(absent.OpenConn());
+            // A failed table list leaves the connection free for the next call.
+            Assert.ThrowsAny<Exception>(() => absent.GetTableList());
+            Assert.True(Task.Run(() => absent.GetValue("SELECT 1")).Wait(5000));
+        }
+
+        [Fact]
+        public void TwoThreadsOnOneConnectionGetTheirOwnResults()
+        {
+            DataReaderBase.dbConn.DBPath = TestFiles.NewDatabase("Spectrum.sql", "Spectrum.dat");
+            // A call that runs into the other thread's would come back as an error message or the
+            // other thread's value.
+            QuietDb db = new QuietDb();
+            Barrier start = new Barrier(2);
+            Task<object[]>[] threads = Enumerable.Range(1, 2).Select(t => Task.Factory.StartNew(() =>
+            {
+                start.SignalAndWait();
+                return Enumerable.Range(0, 3000).Select(i => db.GetValue("SELECT " + t)).ToArray();
+            }, TaskCreationOptions.LongRunning)).ToArray();
+            Assert.All(threads[0].Result, value => Assert.Equal(1, value));
+            Assert.All(threads[1].Result, value => Assert.Equal(2, value));
         }
     }
 }

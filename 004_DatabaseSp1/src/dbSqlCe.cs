@@ -81,122 +81,133 @@ namespace DatabaseSp1
         //Get a single value from a SQL that returns a single field, a lot like SELECT COUNT(*)
         public override object GetValue(string sqlQuery)
         {
-
-while (PerformingAction) System.Threading.Thread.Sleep(50);
-
-            bool closeConn = false;
-PerformingAction = true;
-
-            if (ConnActive == false)
+            // One call at a time uses the shared command and connection: another thread waits
+            // here until this call has closed what it opened.
+            lock (sqlConn)
             {
-                OpenConn();
-                closeConn = true;
-            }
 
-            try
-            {
-                sqlCmd.CommandText = sqlQuery;
-                object retVal = (object)(sqlCmd.ExecuteScalar());
-PerformingAction = false;
-                return retVal;
-            }
-            catch (Exception e)
-            {
-                if (ShowErrMsgBox == true) System.Windows.Forms.MessageBox.Show(e.ToString());
-            PerformingAction = false;
-                return e.Message;
+    while (PerformingAction) System.Threading.Thread.Sleep(50);
+
+                bool closeConn = false;
+    PerformingAction = true;
+
+                if (ConnActive == false)
+                {
+                    OpenConn();
+                    closeConn = true;
+                }
+
+                try
+                {
+                    sqlCmd.CommandText = sqlQuery;
+                    object retVal = (object)(sqlCmd.ExecuteScalar());
+    PerformingAction = false;
+                    return retVal;
+                }
+                catch (Exception e)
+                {
+                    if (ShowErrMsgBox == true) System.Windows.Forms.MessageBox.Show(e.ToString());
+                PerformingAction = false;
+                    return e.Message;
+
+                }
+                finally
+                {
+       PerformingAction = false;
+       if (closeConn == true) CloseConn();
+                }
 
             }
-            finally
-            {
-   PerformingAction = false;
-   if (closeConn == true) CloseConn();
-            }
-
         } // end function GetValue(string sqlQuery)
 
         //Execute SQL that returns no data, ex. DELETE, INSERT, or UPDATE
         public override string DoNonQuery(string Sql, byte[] ImageData)
         {
-
-            while (PerformingAction) System.Threading.Thread.Sleep(50);
-
-            bool closeConn = false;
-            PerformingAction = true;
-
-            if (ConnActive == false)
-            {
-                this.OpenConn();
-                closeConn = true;
-            }
-
-            try
+            lock (sqlConn)
             {
 
-                System.Data.SqlServerCe.SqlCeCommand sqlCmd = new System.Data.SqlServerCe.SqlCeCommand();
-                sqlCmd.Connection = sqlConn;
-                sqlCmd.CommandText = Sql;
-                //for this we need a parameter that will get the binary array
-                sqlCmd.Parameters.Add(new System.Data.SqlServerCe.SqlCeParameter("@ImageData", System.Data.SqlDbType.Image)).Value = ImageData;
+                while (PerformingAction) System.Threading.Thread.Sleep(50);
+
+                bool closeConn = false;
+                PerformingAction = true;
+
+                if (ConnActive == false)
+                {
+                    this.OpenConn();
+                    closeConn = true;
+                }
+
+                try
+                {
+
+                    System.Data.SqlServerCe.SqlCeCommand sqlCmd = new System.Data.SqlServerCe.SqlCeCommand();
+                    sqlCmd.Connection = sqlConn;
+                    sqlCmd.CommandText = Sql;
+                    //for this we need a parameter that will get the binary array
+                    sqlCmd.Parameters.Add(new System.Data.SqlServerCe.SqlCeParameter("@ImageData", System.Data.SqlDbType.Image)).Value = ImageData;
 
                 
 
             
-                sqlCmd.ExecuteNonQuery();
-                PerformingAction = false;
-                return "Done";
-            }
-            catch (Exception e)
-            {
+                    sqlCmd.ExecuteNonQuery();
+                    PerformingAction = false;
+                    return "Done";
+                }
+                catch (Exception e)
+                {
 
-                if (ShowErrMsgBox == true) System.Windows.Forms.MessageBox.Show(e.ToString());
-                PerformingAction = false;
-                return e.Message;
-            }
-            finally
-            {
-                PerformingAction = false;
-                if (closeConn == true) this.CloseConn();
+                    if (ShowErrMsgBox == true) System.Windows.Forms.MessageBox.Show(e.ToString());
+                    PerformingAction = false;
+                    return e.Message;
+                }
+                finally
+                {
+                    PerformingAction = false;
+                    if (closeConn == true) this.CloseConn();
+                }
             }
         } //end function DoNonQuery
 
         public override string DoNonQuery(string sqlQuery)
         {
-
-while (PerformingAction) System.Threading.Thread.Sleep(50);
-
-            bool closeConn = false;
-PerformingAction = true;
-
-            if (ConnActive == false)
-            {
-                this.OpenConn();
-                closeConn = true;
-            }
-
-            try
+            lock (sqlConn)
             {
 
-                sqlCmd.CommandText = sqlQuery;
-                sqlCmd.ExecuteNonQuery();
-PerformingAction = false;
-                return "Done";
-            }
-            catch (Exception e)
-            {
+    while (PerformingAction) System.Threading.Thread.Sleep(50);
 
-                if (ShowErrMsgBox == true) System.Windows.Forms.MessageBox.Show(e.ToString());
-PerformingAction = false;
-                return e.Message;
+                bool closeConn = false;
+    PerformingAction = true;
 
-            }
-            finally
-            {     
+                if (ConnActive == false)
+                {
+                    this.OpenConn();
+                    closeConn = true;
+                }
+
+                try
+                {
+
+                    sqlCmd.CommandText = sqlQuery;
+                    sqlCmd.ExecuteNonQuery();
     PerformingAction = false;
+                    return "Done";
+                }
+                catch (Exception e)
+                {
 
-if (closeConn == true) this.CloseConn();
+                    if (ShowErrMsgBox == true) System.Windows.Forms.MessageBox.Show(e.ToString());
+    PerformingAction = false;
+                    return e.Message;
+
+                }
+                finally
+                {     
+        PerformingAction = false;
+
+    if (closeConn == true) this.CloseConn();
 
 
+                }
             }
         } //end function DoNonQuery
 
@@ -224,112 +235,134 @@ if (closeConn == true) this.CloseConn();
         //AND will sort by the criteria determined by OrderByColumns.
         public override bool GetTable(ref System.Data.DataSet dsTemp, string TableName, string Columns, string WhereClause, string OrderByColumns)
         {
-            while (PerformingAction) System.Threading.Thread.Sleep(50);
-
-            bool closeConn = false;
-PerformingAction = true;
-
-            if (ConnActive == false)
+            lock (sqlConn)
             {
-                this.OpenConn();
-                closeConn = true;
-            }
+                while (PerformingAction) System.Threading.Thread.Sleep(50);
 
-            string strSel = "SELECT ";
-            strSel += Columns;
-            strSel += " FROM ";
-            strSel += TableName;
+                bool closeConn = false;
+    PerformingAction = true;
 
-            if (WhereClause != "")
-            {
-                strSel += " WHERE (";
-                strSel += WhereClause;
-                strSel += ")";
-            }
+                if (ConnActive == false)
+                {
+                    this.OpenConn();
+                    closeConn = true;
+                }
 
-            if (OrderByColumns != "")
-            {
-                strSel += " ORDER BY ";
-                strSel += OrderByColumns;
-                strSel += "";
+                string strSel = "SELECT ";
+                strSel += Columns;
+                strSel += " FROM ";
+                strSel += TableName;
+
+                if (WhereClause != "")
+                {
+                    strSel += " WHERE (";
+                    strSel += WhereClause;
+                    strSel += ")";
+                }
+
+                if (OrderByColumns != "")
+                {
+                    strSel += " ORDER BY ";
+                    strSel += OrderByColumns;
+                    strSel += "";
                 
+                }
+
+
+
+                try
+                {
+
+                    sqlCmd.CommandText = strSel;
+                    dsTemp.Clear();
+                    dsTemp.Tables.Clear();
+                    sqlDA.Fill(dsTemp, TableName);
+    PerformingAction = false;
+                    return true;
+                }
+                catch (Exception e)
+                {
+
+                    if (ShowErrMsgBox == true) System.Windows.Forms.MessageBox.Show(e.ToString() + "\n\nSQL:\n" + strSel);
+
+    PerformingAction = false;
+                    return false;
+
+                }
+                finally
+                {
+        PerformingAction = false; if (closeConn == true) this.CloseConn();
+
+                }
+
             }
-
-
-
-            try
-            {
-
-                sqlCmd.CommandText = strSel;
-                dsTemp.Clear();
-                dsTemp.Tables.Clear();
-                sqlDA.Fill(dsTemp, TableName);
-PerformingAction = false;
-                return true;
-            }
-            catch (Exception e)
-            {
-
-                if (ShowErrMsgBox == true) System.Windows.Forms.MessageBox.Show(e.ToString() + "\n\nSQL:\n" + strSel);
-
-PerformingAction = false;
-                return false;
-
-            }
-            finally
-            {
-    PerformingAction = false; if (closeConn == true) this.CloseConn();
-
-            }
-
         }//GetTable
 
         public override string[] GetTableList()
         {
-            while (PerformingAction) System.Threading.Thread.Sleep(50);
-
-PerformingAction = true;
-            this.OpenConn();
-            System.Data.DataSet dsTemp = new System.Data.DataSet();
-            sqlCmd.CommandText = "select TABLE_NAME from information_schema.tables";
-
-            dsTemp.Clear();
-            dsTemp.Tables.Clear();
-            sqlDA.Fill(dsTemp, "TABLES");
-
-            string[] strTables = new string[dsTemp.Tables["TABLES"].Rows.Count];
-
-            for (int i = 0; i < strTables.Length; i++)
+            lock (sqlConn)
             {
-                strTables[i] = dsTemp.Tables["TABLES"].Rows[i]["TABLE_NAME"].ToString();
+                while (PerformingAction) System.Threading.Thread.Sleep(50);
+
+    PerformingAction = true;
+                // A failed query reaches the caller after the connection is closed and the flag reset.
+                try
+                {
+                    this.OpenConn();
+                    System.Data.DataSet dsTemp = new System.Data.DataSet();
+                    sqlCmd.CommandText = "select TABLE_NAME from information_schema.tables";
+
+                    dsTemp.Clear();
+                    dsTemp.Tables.Clear();
+                    sqlDA.Fill(dsTemp, "TABLES");
+
+                    string[] strTables = new string[dsTemp.Tables["TABLES"].Rows.Count];
+
+                    for (int i = 0; i < strTables.Length; i++)
+                    {
+                        strTables[i] = dsTemp.Tables["TABLES"].Rows[i]["TABLE_NAME"].ToString();
+                    }
+
+                    return strTables;
+                }
+                finally
+                {
+                    this.CloseConn();
+                    PerformingAction = false;
+                }
+
             }
-
-            this.CloseConn();
-            PerformingAction = false;
-            return strTables;
-
         }//GetTableList
 
         public override string[] GetColumnList(string TableName)
         {
-            this.OpenConn();
-            System.Data.DataSet dsTemp = new System.Data.DataSet();
-            sqlCmd.CommandText = "select COLUMN_NAME from information_schema.COLUMNS WHERE TABLE_NAME = '" + (TableName ?? "").Replace("'", "''") + "'";
-
-            dsTemp.Clear();
-            dsTemp.Tables.Clear();
-            sqlDA.Fill(dsTemp, "Columns");
-
-            string[] strTables = new string[dsTemp.Tables["Columns"].Rows.Count];
-
-            for (int i = 0; i < strTables.Length; i++)
+            lock (sqlConn)
             {
-                strTables[i] = dsTemp.Tables["Columns"].Rows[i]["COLUMN_NAME"].ToString();
+                try
+                {
+                    this.OpenConn();
+                    System.Data.DataSet dsTemp = new System.Data.DataSet();
+                    sqlCmd.CommandText = "select COLUMN_NAME from information_schema.COLUMNS WHERE TABLE_NAME = '" + (TableName ?? "").Replace("'", "''") + "'";
+
+                    dsTemp.Clear();
+                    dsTemp.Tables.Clear();
+                    sqlDA.Fill(dsTemp, "Columns");
+
+                    string[] strTables = new string[dsTemp.Tables["Columns"].Rows.Count];
+
+                    for (int i = 0; i < strTables.Length; i++)
+                    {
+                        strTables[i] = dsTemp.Tables["Columns"].Rows[i]["COLUMN_NAME"].ToString();
+                    }
+
+                    return strTables;
+                }
+                finally
+                {
+                    this.CloseConn();
+                }
+
             }
-
-            this.CloseConn();
-            return strTables;
-
         }//GetColumnList
     }
 }
