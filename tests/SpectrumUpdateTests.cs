@@ -1,9 +1,11 @@
 using System;
 using System.Data;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using GroupContentClient;
 using Libraries;
@@ -112,6 +114,37 @@ namespace Tests
             string landingPage = RegistryAccess.GetValue("CurLandigPageFileName");
             Assert.EndsWith("page.htm", landingPage);
             Assert.True(File.Exists(landingPage));
+        }
+
+        // The program, started as users start it, looks through the running processes for an older copy
+        // of itself; processes that end meanwhile are passed over.
+        [Fact]
+        public void StartsWhileOtherProcessesComeAndGo()
+        {
+            GroupContentFiles content = new GroupContentFiles("Demo");
+            string storm = Path.Combine(content.Folder, "storm");
+            File.WriteAllText(storm, "");
+            Process[] spawners = Enumerable.Range(0, 2).Select(i => Process.Start("sh", "-c \"while [ -e '" + storm + "' ]; do /bin/true; done\"")).ToArray();
+            try
+            {
+                for (int run = 1; run <= 3; run++)
+                {
+                    content.Write("Demo", "7", "", GroupContentFiles.ImageEntry(content.Id + run, "new", content.Url("a.jpg")));
+                    string cached = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GroupContent", content.Id + run + ".1");
+                    using (Process update = Process.Start("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Spectrum_Update.exe") + "\""))
+                    {
+                        for (int tries = 0; tries < 300 && !File.Exists(cached) && !update.HasExited; tries++)
+                            Thread.Sleep(100);
+                        if (!update.HasExited)
+                            update.Kill();
+                        Assert.True(File.Exists(cached));
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(storm);
+            }
         }
 
         [Fact]

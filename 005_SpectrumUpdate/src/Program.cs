@@ -21,18 +21,25 @@ namespace Spectrum_Update
             System.Diagnostics.Process[] procList = System.Diagnostics.Process.GetProcesses();
             foreach (System.Diagnostics.Process proc in procList)
             {
-                if (proc.ProcessName == curProcess.ProcessName)
+                // A process that ends during the scan, or that can't be read or ended (another
+                // user's, or an elevated one), is passed over.
+                try
                 {
-                    // Processes are matched by full executable path, so a copy with the same name
-                    // run from another folder keeps running.
-                    if (proc.MainModule.FileName == curProcess.MainModule.FileName)
-                        if (proc.Id != curProcess.Id)
-                        {
-                            // Every older copy is killed before the window opens, so only this
-                            // instance shows the update window.
-                            proc.Kill();
-                        }
-                }            
+                    if (proc.ProcessName == curProcess.ProcessName)
+                    {
+                        // Processes are matched by full executable path, so a copy with the same name
+                        // run from another folder keeps running.
+                        if (proc.MainModule.FileName == curProcess.MainModule.FileName)
+                            if (proc.Id != curProcess.Id)
+                            {
+                                // Every older copy is killed before the window opens, so only this
+                                // instance shows the update window.
+                                proc.Kill();
+                            }
+                    }            
+                }
+                catch (InvalidOperationException) { }
+                catch (System.ComponentModel.Win32Exception) { }
             }
             try
             {
