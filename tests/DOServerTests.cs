@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -56,8 +55,8 @@ namespace Tests
             string db = NewOrderDatabase();
             ClearOrders();
             File.Delete(LogFile);
-            List<string> messages = new List<string>();
-            OrderLog.TextDelegate collect = messages.Add;
+            ConcurrentQueue<string> messages = new ConcurrentQueue<string>();
+            OrderLog.TextDelegate collect = messages.Enqueue;
             OrderLog.StatusUpdated += collect;
             try
             {
@@ -131,6 +130,8 @@ namespace Tests
             }
         }
 
+        // Orders typed while the monitor thread checks, with no delay between its passes: each is
+        // tracked, and no check runs into a new order's use of the list or the database.
         [Fact]
         public void NewOrdersWhileTheMonitorChecksAreAllTracked()
         {
