@@ -49,16 +49,31 @@ namespace Tests
             ((IList)typeof(OrderLog).GetField("OrderEntries", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         }
 
-        [Fact]
-        public void TracksTypedPatientsAndLogsTheirChanges()
+        // Runs a test with no orders in memory, collecting the status messages (the monitor thread may
+        // add to them meanwhile), and stops the monitor thread afterwards.
+        static void WithMessages(Action<ConcurrentQueue<string>> Test)
         {
-            string db = NewOrderDatabase();
             ClearOrders();
-            File.Delete(LogFile);
             ConcurrentQueue<string> messages = new ConcurrentQueue<string>();
             OrderLog.TextDelegate collect = messages.Enqueue;
             OrderLog.StatusUpdated += collect;
             try
+            {
+                Test(messages);
+            }
+            finally
+            {
+                OrderLog.RunThreads = false;
+                OrderLog.StatusUpdated -= collect;
+            }
+        }
+
+        [Fact]
+        public void TracksTypedPatientsAndLogsTheirChanges()
+        {
+            string db = NewOrderDatabase();
+            File.Delete(LogFile);
+            WithMessages(messages =>
             {
                 OrderLog.LogNewOrder("Nobody");
                 Assert.False(File.Exists(LogFile));
@@ -83,12 +98,7 @@ namespace Tests
                 Assert.Equal(new[] { "LeftLensCodeChanged|NewValue|L9", "StatusChanged|NewValue|osNotSent", "StatusChanged|NewValue|osIncomplete" },
                     order.Descendants("ChangeItem").Skip(1).Select(e => e.Value));
                 Assert.Equal("osIncomplete", order.Element("Status").Value);
-            }
-            finally
-            {
-                OrderLog.RunThreads = false;
-                OrderLog.StatusUpdated -= collect;
-            }
+            });
         }
 
         static void WaitFor(ConcurrentQueue<string> Messages, string Start)
@@ -102,11 +112,7 @@ namespace Tests
         public void ErrorsAreReportedAndTrackingGoesOn()
         {
             NewOrderDatabase();
-            ClearOrders();
-            ConcurrentQueue<string> messages = new ConcurrentQueue<string>();
-            OrderLog.TextDelegate collect = messages.Enqueue;
-            OrderLog.StatusUpdated += collect;
-            try
+            WithMessages(messages =>
             {
                 // A log that is not whole: the monitor thread says so and goes on.
                 Directory.CreateDirectory(Path.GetDirectoryName(LogFile));
@@ -122,12 +128,7 @@ namespace Tests
                 OrderLog.LogNewOrder("Jane Doe");
                 Assert.Contains(messages, m => m.StartsWith("Order not tracked: Patient=Jane Doe, "));
                 WaitFor(messages, "Tracker: Check failed: ");
-            }
-            finally
-            {
-                OrderLog.RunThreads = false;
-                OrderLog.StatusUpdated -= collect;
-            }
+            });
         }
 
         // Orders typed while the monitor thread checks, with no delay between its passes: each is
@@ -138,12 +139,8 @@ namespace Tests
             string db = NewOrderDatabase();
             TestFiles.Sqlite(db, string.Concat(Enumerable.Range(1, 60).Select(i =>
                 "INSERT INTO ord_cntl VALUES (" + i + ", 'R', 'C', '1', 'P" + i + "'); INSERT INTO ord_lens VALUES (" + i + ", 1, 'L', 'R', 'LC', 'RC');")));
-            ClearOrders();
             File.Delete(LogFile);
-            ConcurrentQueue<string> messages = new ConcurrentQueue<string>();
-            OrderLog.TextDelegate collect = messages.Enqueue;
-            OrderLog.StatusUpdated += collect;
-            try
+            WithMessages(messages =>
             {
                 OrderLog.OrderCheckDelayMin = 0;
                 OrderLog.StartOrderStatusMonitorThread();
@@ -153,12 +150,7 @@ namespace Tests
                     OrderLog.LogNewOrder("P" + i);
                 Assert.Equal(60, LoggedOrders(60).Length);
                 Assert.DoesNotContain(messages, m => m.StartsWith("Tracker: Check failed") || m.StartsWith("Order not tracked"));
-            }
-            finally
-            {
-                OrderLog.RunThreads = false;
-                OrderLog.StatusUpdated -= collect;
-            }
+            });
         }
 
         [Fact]
