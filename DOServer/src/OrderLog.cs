@@ -120,12 +120,12 @@ namespace DOServer
 
 				if(this.Reference != compareOrder.Reference)
 					this.AddChange("ReferenceChanged|NewValue|" + compareOrder.Reference);
-				if(this.HoyaLogPageNumber != compareOrder.HoyaLogPageNumber.ToString())
+				if(this.HoyaLogPageNumber != compareOrder.HoyaLogPageNumber)
 					this.AddChange("HoyaLogPageNumberChanged|NewValue|" + compareOrder.HoyaLogPageNumber);
 				if(this.CustomerCode != compareOrder.CustomerCode)
 					this.AddChange("CustomerCodeChanged|NewValue|" + compareOrder.CustomerCode);
 				// A repeat of the page check; AddChange drops the second identical text.
-				if(this.HoyaLogPageNumber != compareOrder.HoyaLogPageNumber.ToString())
+				if(this.HoyaLogPageNumber != compareOrder.HoyaLogPageNumber)
 					this.AddChange("HoyaLogPageNumberChanged|NewValue|" + compareOrder.HoyaLogPageNumber);
 				if(this.LeftLensCode != compareOrder.LeftLensCode)
 					this.AddChange("LeftLensCodeChanged|NewValue|" + compareOrder.LeftLensCode);
@@ -135,7 +135,7 @@ namespace DOServer
 					this.AddChange("LeftLensCoatingChanged|NewValue|" + compareOrder.LeftLensCoating);
 				if(this.RightLensCoating != compareOrder.RightLensCoating)
 					this.AddChange("RightLensCoatingChanged|NewValue|" + compareOrder.RightLensCoating);
-				if(this.Status != compareOrder.Status.ToString())
+				if(this.Status != compareOrder.Status)
 					this.AddChange("StatusChanged|NewValue|" + compareOrder.Status);
 				if(this.PatientName != compareOrder.PatientName)
 					this.AddChange("PatientNameChanged|NewValue|" + compareOrder.PatientName);

@@ -160,7 +160,7 @@ namespace DOServer  {
 	            sqlcmdTemp.CommandText = Sql;
 	            // Only ImageData is bound, so Sql must contain exactly one ? placeholder. Its
 	            // Value is set after Add and replaces the constructor's second argument.
-	            sqlcmdTemp.Parameters.Add(new OleDbParameter("@ImageData", (object)System.Data.SqlDbType.Image)).Value = ImageData;
+	            sqlcmdTemp.Parameters.Add(new OleDbParameter("@ImageData", System.Data.SqlDbType.Image)).Value = ImageData;
 	            sqlcmdTemp.ExecuteNonQuery();
 	            PerformingAction = false;
 	            // "Done" is the success marker; any other return value is an exception message.

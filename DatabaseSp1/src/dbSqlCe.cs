@@ -100,7 +100,7 @@ namespace DatabaseSp1
                 try
                 {
                     sqlCmd.CommandText = sqlQuery;
-                    object retVal = (object)(sqlCmd.ExecuteScalar());
+                    object retVal = sqlCmd.ExecuteScalar();
     PerformingAction = false;
                     return retVal;
                 }
