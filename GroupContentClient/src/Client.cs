@@ -148,17 +148,14 @@ namespace GroupContentClient
                             else
                                 mySqlConn.DoNonQuery("DELETE FROM GroupImages Where GroupID = " + GroupID);
 
-                            int ImageCount = 0;
                             foreach (GroupImageEntry groupimage in myGroup.CurProduct.GroupImageEntries)
                             {
                                 groupimage.FetchImageContent();
                                 {
                                     try
                                     {
-                                        int innerimagecount=1;
-                                        foreach (Image myImage in groupimage.Images)
+                                        foreach (Image image in groupimage.Images)
                                         {
-                                            Image image = myImage;
                                             sql = "";
                                             MemoryStream stream = new System.IO.MemoryStream();
                                             object imageid = mySqlConn.GetValue("SELECT ImageID FROM Images WHERE ImageDesc = '" + Quote(groupimage.ImageDesc) + "'");
@@ -175,8 +172,6 @@ namespace GroupContentClient
                                                 sql = sql + "INSERT INTO GroupImages (GroupID, ImageID, Image, imageDesc," + groupimage.FieldListString.Replace("|", ",") + ") VALUES ( " + GroupID + "," + imageid + ",@ImageData,'" + Quote(groupimage.ImageDesc) + "'," + groupimage.FieldDataString.Replace("|", ",") + ")";
                                                 mySqlConn.DoNonQuery(sql, stream.ToArray());
                                             }
-
-                                            ImageCount++;
                                         }
                                     }
                                     catch

@@ -95,7 +95,6 @@ namespace GroupContentClient
                     string targetPath = LocalContentPath + "\\" + ObjectID + "." + IND;
                     if (File.Exists(ImageTicket) && IsInsideDirectory(LocalContentPath, targetPath))
                     {
-                        FileInfo fInfo = new FileInfo(ImageTicket);
                         // A target that already exists is replaced. A failed copy ends the loop in the
                         // outer catch, and the remaining images are not copied.
                         File.Copy(ImageTicket, targetPath, true);
@@ -810,8 +809,6 @@ namespace GroupContentClient
             writer.WriteStartDocument();
             writer.WriteStartElement("GroupList");
 
-            // cnt counts the items written.
-            int cnt = 0;
             foreach (GroupItem itm in Items)
             {
                 writer.WriteStartElement("GroupItem");
@@ -842,7 +839,6 @@ namespace GroupContentClient
                 writer.WriteEndElement();
 
                 writer.WriteEndElement();
-                cnt++;
             }
 
             writer.WriteEndElement();

@@ -13,8 +13,6 @@ namespace Spectrum_Update
         [STAThread]
         private static void Main()
         {
-            bool MutexsCreated = false;
-
             // Check ProcessName, if found any process, and if this process is our, kill it!
             System.Diagnostics.Process curProcess = System.Diagnostics.Process.GetCurrentProcess();
             curProcess.Exited += new EventHandler(curProcess_Exited);
