@@ -298,13 +298,13 @@ namespace DOServer
 				{
 					reader.Close();
 				}
-                foreach (XmlNode node1 in LogFile.ChildNodes)
+                foreach (XmlNode RootNode in LogFile.ChildNodes)
 				{
-                    if (node1.Name == "OrderEntries")
+                    if (RootNode.Name == "OrderEntries")
                     {
-                        foreach (XmlNode node2 in node1.ChildNodes)
+                        foreach (XmlNode SectionNode in RootNode.ChildNodes)
 						{
-							switch(node2.Name)
+							switch(SectionNode.Name)
 							{
 								// MachineName and Month are written on save but ignored on load.
 								// The current machine and month are used instead.
@@ -313,66 +313,66 @@ namespace DOServer
 								case "Month":
 									break;
 								case "Orders":
-                                    foreach (XmlNode node3 in node2.ChildNodes)
+                                    foreach (XmlNode OrderNode in SectionNode.ChildNodes)
 									{
-										if(node3.Name == "OrderEntry")
+										if(OrderNode.Name == "OrderEntry")
 										{
 											OrderEntry newEntry = new OrderEntry();
-											foreach(XmlNode node4 in node3.ChildNodes)
+											foreach(XmlNode FieldNode in OrderNode.ChildNodes)
 											{
-												switch(node4.Name)
+												switch(FieldNode.Name)
 												{
 													case "ID":
 														// An empty element has no child text node; the field
 														// then stays null rather than becoming an empty
 														// string.
-														if(node4.FirstChild != null)
-															newEntry.ID = node4.FirstChild.Value;
+														if(FieldNode.FirstChild != null)
+															newEntry.ID = FieldNode.FirstChild.Value;
 														break;
 													case "Reference":
-														if(node4.FirstChild != null)
-															newEntry.Reference = node4.FirstChild.Value;
+														if(FieldNode.FirstChild != null)
+															newEntry.Reference = FieldNode.FirstChild.Value;
 														break;
 													case "CustomerCode":
-														if(node4.FirstChild != null)
-															newEntry.CustomerCode = node4.FirstChild.Value;
+														if(FieldNode.FirstChild != null)
+															newEntry.CustomerCode = FieldNode.FirstChild.Value;
 														break;
 													case "HoyaLogPageNumber":
-														if(node4.FirstChild != null)
-															newEntry.HoyaLogPageNumber = node4.FirstChild.Value;
+														if(FieldNode.FirstChild != null)
+															newEntry.HoyaLogPageNumber = FieldNode.FirstChild.Value;
 														break;
 													case "LeftLensCode":
-														if(node4.FirstChild != null)
-															newEntry.LeftLensCode = node4.FirstChild.Value;
+														if(FieldNode.FirstChild != null)
+															newEntry.LeftLensCode = FieldNode.FirstChild.Value;
 														break;
 													case "LeftLensCoating":
-														if(node4.FirstChild != null)
-															newEntry.LeftLensCoating = node4.FirstChild.Value;
+														if(FieldNode.FirstChild != null)
+															newEntry.LeftLensCoating = FieldNode.FirstChild.Value;
 														break;
 													case "RightLensCode":
-														if(node4.FirstChild != null)
-															newEntry.RightLensCode = node4.FirstChild.Value;
+														if(FieldNode.FirstChild != null)
+															newEntry.RightLensCode = FieldNode.FirstChild.Value;
 														break;
 													case "RightLensCoating":
-														if(node4.FirstChild != null)
-															newEntry.RightLensCoating = node4.FirstChild.Value;
+														if(FieldNode.FirstChild != null)
+															newEntry.RightLensCoating = FieldNode.FirstChild.Value;
 														break;
 													case "Status":
-														if(node4.FirstChild != null)
-															newEntry.Status = node4.FirstChild.Value;
+														if(FieldNode.FirstChild != null)
+															newEntry.Status = FieldNode.FirstChild.Value;
 														break;
 													case "PatientName":
-														if(node4.FirstChild != null)
-															newEntry.PatientName = node4.FirstChild.Value;
+														if(FieldNode.FirstChild != null)
+															newEntry.PatientName = FieldNode.FirstChild.Value;
 														break;
 													case "Changes":
-                                                        foreach (XmlNode node5 in node4.ChildNodes)
+                                                        foreach (XmlNode ChangeNode in FieldNode.ChildNodes)
 														{
-															switch(node5.Name)
+															switch(ChangeNode.Name)
 															{
 																case "ChangeItem":
-																	if(node5.FirstChild != null)
-																		newEntry.AddChange(node5.FirstChild.Value);
+																	if(ChangeNode.FirstChild != null)
+																		newEntry.AddChange(ChangeNode.FirstChild.Value);
 																	break;
 															}
 														}
