@@ -74,9 +74,9 @@ namespace GroupContentClient
             // locally are skipped silently, and the method returns true in every case that does
             // not throw.
             string[] ImageSet = ImageURL.Split(';');
-            foreach(string ImageTicket in ImageSet)
-                if (File.Exists(ImageTicket)) 
-                    Images.Add(Image.FromFile(Path.GetFullPath(ImageTicket))); 
+            foreach(string ImagePath in ImageSet)
+                if (File.Exists(ImagePath)) 
+                    Images.Add(Image.FromFile(Path.GetFullPath(ImagePath))); 
             return true;
         }
 
@@ -88,16 +88,16 @@ namespace GroupContentClient
                 //Copying Group Image content for this product to local content directory
                 int IND = 1;
                 string[] ImageSet = ImageURL.Split(';');
-                foreach (string ImageTicket in ImageSet)
+                foreach (string ImagePath in ImageSet)
                 {
                     // Target files are named ObjectID.1, ObjectID.2 and so on, by position in the
                     // ';'-separated list. The index advances even when a source is missing.
                     string targetPath = LocalContentPath + "\\" + ObjectID + "." + IND;
-                    if (File.Exists(ImageTicket) && IsInsideDirectory(LocalContentPath, targetPath))
+                    if (File.Exists(ImagePath) && IsInsideDirectory(LocalContentPath, targetPath))
                     {
                         // A target that already exists is replaced. A failed copy ends the loop in the
                         // outer catch, and the remaining images are not copied.
-                        File.Copy(ImageTicket, targetPath, true);
+                        File.Copy(ImagePath, targetPath, true);
                     }
                     IND++;
                 }
@@ -359,19 +359,19 @@ namespace GroupContentClient
                                 case "PasswordHash": this.PasswordHash = ndsub.FirstChild.Value;
                                     break;
                                 case "Products":
-                                    foreach (XmlNode ndProducts in ndsub.ChildNodes)
+                                    foreach (XmlNode ndProduct in ndsub.ChildNodes)
                                     {
-                                        if (ndProducts.Name == "Product")
+                                        if (ndProduct.Name == "Product")
                                         {
                                             Product p = new Product();
-                                            foreach (XmlNode ndProduct in ndProducts.ChildNodes)
+                                            foreach (XmlNode ndProductSub in ndProduct.ChildNodes)
                                             {
-                                                switch (ndProduct.Name)
+                                                switch (ndProductSub.Name)
                                                 {
-                                                    case "Name": p.Name = ndProduct.FirstChild.Value;
+                                                    case "Name": p.Name = ndProductSub.FirstChild.Value;
                                                         break;
                                                     case "FeatureEntries":
-                                                        foreach (XmlNode ndFE in ndProduct.ChildNodes)
+                                                        foreach (XmlNode ndFE in ndProductSub.ChildNodes)
                                                         {
                                                             if (ndFE.Name == "FeatureEntry")
                                                             {
@@ -431,7 +431,7 @@ namespace GroupContentClient
                                                         break;
 
                                                     case "GroupImageEntries":
-                                                        foreach (XmlNode ndGIE in ndProduct.ChildNodes)
+                                                        foreach (XmlNode ndGIE in ndProductSub.ChildNodes)
                                                         {
                                                             if (ndGIE.Name == "GroupImageEntry")
                                                             {
@@ -674,24 +674,24 @@ namespace GroupContentClient
             {
                 if (nd.Name == "GroupList")
                 {
-                    foreach (XmlNode inds in nd.ChildNodes)
+                    foreach (XmlNode ndItem in nd.ChildNodes)
                     {
                         GroupItem itm = new GroupItem();
 
                         // Children are read by position in the order Save writes them: Name, URL,
                         // Enabled, IconURL, PasswordHash, Version. A missing or empty element
                         // throws.
-                        itm.Name = inds.ChildNodes[0].FirstChild.Value;
-                        itm.URL = inds.ChildNodes[1].FirstChild.Value;
+                        itm.Name = ndItem.ChildNodes[0].FirstChild.Value;
+                        itm.URL = ndItem.ChildNodes[1].FirstChild.Value;
                         // bool.Parse accepts the "true"/"false" text that Save writes with
                         // WriteValue.
-                        itm.Enabled = bool.Parse(inds.ChildNodes[2].FirstChild.Value);
-                        itm.IconURL = inds.ChildNodes[3].FirstChild.Value;
-                        if (inds.ChildNodes[4].FirstChild != null)
-                            itm.PasswordHash = inds.ChildNodes[4].FirstChild.Value;
+                        itm.Enabled = bool.Parse(ndItem.ChildNodes[2].FirstChild.Value);
+                        itm.IconURL = ndItem.ChildNodes[3].FirstChild.Value;
+                        if (ndItem.ChildNodes[4].FirstChild != null)
+                            itm.PasswordHash = ndItem.ChildNodes[4].FirstChild.Value;
                         // An empty Version element leaves the Version empty.
-                        if (inds.ChildNodes[5].ChildNodes.Count > 0)
-                            itm.Version = inds.ChildNodes[5].FirstChild.Value;
+                        if (ndItem.ChildNodes[5].ChildNodes.Count > 0)
+                            itm.Version = ndItem.ChildNodes[5].FirstChild.Value;
                         Items.Add(itm);
                     }
                 }
@@ -722,20 +722,20 @@ namespace GroupContentClient
             {
                 if (nd.Name == "GroupList")
                 {
-                    foreach (XmlNode inds in nd.ChildNodes)
+                    foreach (XmlNode ndItem in nd.ChildNodes)
                     {
                         GroupItem itm = new GroupItem();
-                        itm.Name = inds.ChildNodes[0].FirstChild.Value;
-                        itm.URL = inds.ChildNodes[1].FirstChild.Value;
-                        itm.Enabled = bool.Parse(inds.ChildNodes[2].FirstChild.Value);
+                        itm.Name = ndItem.ChildNodes[0].FirstChild.Value;
+                        itm.URL = ndItem.ChildNodes[1].FirstChild.Value;
+                        itm.Enabled = bool.Parse(ndItem.ChildNodes[2].FirstChild.Value);
 
                         //CACHE IMAGE ICONS FOR FASTER LOAD
-                        itm.IconURL = DownloadAndCache(inds.ChildNodes[3].FirstChild.Value, itm.Name + ".icon", true); // Icon is for this list.  This needs to force fresh file
-                        if (inds.ChildNodes[4].FirstChild != null)
-                            itm.PasswordHash = inds.ChildNodes[4].FirstChild.Value;
+                        itm.IconURL = DownloadAndCache(ndItem.ChildNodes[3].FirstChild.Value, itm.Name + ".icon", true); // Icon is for this list.  This needs to force fresh file
+                        if (ndItem.ChildNodes[4].FirstChild != null)
+                            itm.PasswordHash = ndItem.ChildNodes[4].FirstChild.Value;
                         // As in LoadListFromFile, an empty Version element leaves the Version empty.
-                        if (inds.ChildNodes[5].FirstChild != null)
-                            itm.Version = inds.ChildNodes[5].FirstChild.Value;
+                        if (ndItem.ChildNodes[5].FirstChild != null)
+                            itm.Version = ndItem.ChildNodes[5].FirstChild.Value;
                         Items.Add(itm);
                     }
                 }
@@ -802,9 +802,9 @@ namespace GroupContentClient
                 return false;
             }
         }
-        public void Save(string URL)
+        public void Save(string Path)
         {
-            XmlTextWriter writer = new XmlTextWriter(URL, null);
+            XmlTextWriter writer = new XmlTextWriter(Path, null);
             writer.Formatting = Formatting.Indented;
             writer.WriteStartDocument();
             writer.WriteStartElement("GroupList");
